@@ -56,7 +56,7 @@ namespace TorreLio
 
                 var all = s_all.Invoke();
                 if (all == null) return;
-                var pins = Traverse.Create(map).Field("m_pins").GetValue<List<Minimap.PinData>>();
+                var pins = Fields.Pins(map);
                 var range = Plugin.AutoRange.Value;
                 foreach (var loc in all)
                 {

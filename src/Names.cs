@@ -49,13 +49,16 @@ namespace TorreLio
             s_cam = null;
         }
 
+        /// <summary>The per-frame hover check from Plugin.Update, for the map on screen.</summary>
+        internal static void HoverTick() { Tick(Minimap.instance); }
+
         /// <summary>Runs after the map’s own names passes; decides who may show.</summary>
         internal static void Tick(Minimap map)
         {
             // Hover state is cleared outside the large map so a stale pin is never reported.
             if (map == null || map.m_mode != Minimap.MapMode.Large) { Hovered = null; return; }
 
-            var pins = Traverse.Create(map).Field("m_pins").GetValue<List<Minimap.PinData>>();
+            var pins = Fields.Pins(map);
             if (pins == null) return;
 
             var cam = Cam(map.m_pinRootLarge);

@@ -99,7 +99,7 @@ internal static class Patches {
     [HarmonyPostfix]
     private static void UpdatePins(Minimap __instance) {
         try {
-            var pins = Traverse.Create(__instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>();
+            var pins = Fields.Pins(__instance);
             if (pins == null) return;
             // Restore runs once per map start, since Start resets Restored to false.
             if (!Pins.Restored) Pins.Restore(pins);

@@ -307,12 +307,9 @@ namespace TorreLio
         /// <summary>Reload can re-create the display object; the buttons must follow it.</summary>
         internal static void Reset()
         {
-            // Only the references are dropped, since the objects went with the old display; the
-            // next Ensure rebuilds.
+            // The old buttons and panel stay listed, so the next Ensure destroys them before it
+            // rebuilds; after a layout change they are still on screen.
             s_builtFor = null;
-            s_buttons.Clear();
-            s_rings.Clear();
-            s_panel = null;
             s_selected = -1;
         }
     }

@@ -49,7 +49,7 @@ namespace TorreLio
         internal static void Tick(Minimap map)
         {
             if (!Plugin.PlayerColors.Value) return;
-            var pins = Traverse.Create(map).Field("m_playerPins").GetValue<List<Minimap.PinData>>();
+            var pins = Fields.PlayerPins(map);
             if (pins == null) return;
             for (var i = 0; i < pins.Count; i++)
             {
