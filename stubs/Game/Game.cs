@@ -50,7 +50,8 @@ public class Minimap : MonoBehaviour
     Dictionary<PinType, Sprite> m_icons = new Dictionary<PinType, Sprite>();
     List<PinData> m_pins = new List<PinData>();
     List<PinData> m_playerPins = new List<PinData>();
-    bool m_pinUpdateRequired;
+    /// <summary>Set by AddPin and cleared by UpdatePins; this map redraws every frame anyway.</summary>
+    internal bool m_pinUpdateRequired;
     PinData m_namePin;
 
     void Awake()
