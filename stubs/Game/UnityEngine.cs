@@ -82,11 +82,7 @@ namespace UnityEngine
 
     public static class Input { public static Vector3 mousePosition { get; set; } }
 
-    public static class Screen
-    {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
-    }
+    public static class Screen { public static int height { get; set; } = 1080; }
 
     public static class ColorUtility
     {
@@ -351,9 +347,6 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, name = "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { name = "" };
     }
 }
