@@ -38,10 +38,10 @@ namespace TorreLio
             if (s_cache.TryGetValue(name ?? "", out var hit)) return hit;
             // GetStableHashCode: identical result on every platform, restart and machine in the squad
             var h2 = (name ?? "").GetStableHashCode();
-            // int.MinValue stays negative after negation, which would make the modulo index
-            // negative.
+            // int.MinValue stays negative after negation, so the remainder is made
+            // non-negative as well.
             if (h2 < 0) h2 = -h2;
-            var pick = s_palette[h2 % s_palette.Count];
+            var pick = s_palette[System.Math.Abs(h2 % s_palette.Count)];
             s_cache[name ?? ""] = pick;
             return pick;
         }
