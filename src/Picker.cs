@@ -171,11 +171,11 @@ namespace TorreLio
                     var entry = Plugin.Types[i];
                     // A type without a registered sprite gets no button, so button indices need
                     // not match Plugin.Types indices.
-                    if (!Plugin.S.TryGetValue(entry.Item1, out var sprite)) continue;
+                    if (!Plugin.S.TryGetValue(entry.key, out var sprite)) continue;
 
                     // A scaled CLONE of the vanilla arrow: vanilla look, zero hit-testing of its own.
                     var go = Object.Instantiate(barGo.gameObject, parent);
-                    go.name = "TorreLio_" + entry.Item1;
+                    go.name = "TorreLio_" + entry.key;
                     var rt = go.transform as RectTransform;
                     var col = i % cols;
                     var row = i / cols;
@@ -226,11 +226,11 @@ namespace TorreLio
                         btn.onClick = new Button.ButtonClickedEvent();
                         // The key is copied into a local so each lambda captures its own type and
                         // not the loop's last entry.
-                        var key = entry.Item1;
+                        var key = entry.key;
                         btn.onClick.AddListener(() => Pick(map, key));
                     }
                     var tip = go.GetComponent<UITooltip>();
-                    if (tip != null) tip.m_text = entry.Item2;   // our ordinary game tooltip system names the arrow
+                    if (tip != null) tip.m_text = entry.label;   // our ordinary game tooltip system names the arrow
 
                     // A button and its ring are added together so s_buttons[i] and s_rings[i]
                     // always match.
