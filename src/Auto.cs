@@ -23,7 +23,7 @@ namespace TorreLio
         /// </summary>
         static readonly AccessTools.FieldRef<List<Location>> s_all =
             AccessTools.StaticFieldRefAccess<List<Location>>(AccessTools.Field(typeof(Location), "s_allLocations"));
-        static List<ValueTuple<string, string>> s_map; // lazily parsed; rebuilt on config change
+        static List<(string key, string type)> s_map; // lazily parsed; rebuilt on config change
         static string s_mapSrc;
 
         internal static void Tick()
@@ -38,7 +38,7 @@ namespace TorreLio
             {
                 if (s_map == null || s_mapSrc != Plugin.AutoTypes.Value)
                 {
-                    s_map = new List<ValueTuple<string, string>>();
+                    s_map = new List<(string key, string type)>();
                     s_mapSrc = Plugin.AutoTypes.Value;
                     foreach (var rule in s_mapSrc.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
@@ -50,11 +50,11 @@ namespace TorreLio
                         var type = rule.Substring(eq + 1).Trim();
                         // Rules whose type is not a known key are dropped, so a typo never creates
                         // an unknown pin.
-                        if (key.Length > 0 && Plugin.IsKey(type)) s_map.Add(new ValueTuple<string, string>(key, type));
+                        if (key.Length > 0 && Plugin.IsKey(type)) s_map.Add((key, type));
                     }
                 }
 
-                var all = s_all.Invoke();
+                var all = s_all();
                 if (all == null) return;
                 var pins = Fields.Pins(map);
                 var range = Plugin.AutoRange.Value;
@@ -72,7 +72,7 @@ namespace TorreLio
 
                     string type = null;
                     foreach (var rule in s_map)
-                        if (name.Contains(rule.Item1)) { type = rule.Item2; break; }
+                        if (name.Contains(rule.key)) { type = rule.type; break; }
                     if (type == null) continue;
 
                     var exists = false;
