@@ -110,7 +110,7 @@ internal static class Patches {
                 // Skip pins without an icon element or without an applied glyph, and glyph keys
                 // with no loaded sprite, so vanilla pins are left as they are.
                 if (pin == null || pin.m_iconElement == null || !Pins.Applied.TryGetValue(pin, out string storeKey)) continue;
-                if (!Plugin.S.TryGetValue(storeKey, out Sprite sprite)) continue;
+                if (!Plugin.Sprites.TryGetValue(storeKey, out Sprite sprite)) continue;
 
                 if (pin.m_icon != sprite) pin.m_icon = sprite;
                 if (pin.m_iconElement.sprite != sprite) pin.m_iconElement.sprite = sprite;

@@ -164,14 +164,14 @@ namespace TorreLio
                 pimg.raycastTarget = false;
 
                 // Glyph discs come from the shared sprite registry — no disc assets, no styling.
-                Plugin.S.TryGetValue("glow", out var glowSprite);
+                Plugin.Sprites.TryGetValue("glow", out var glowSprite);
 
                 for (var i = 0; i < n; i++)
                 {
                     var entry = Plugin.Types[i];
                     // A type without a registered sprite gets no button, so button indices need
                     // not match Plugin.Types indices.
-                    if (!Plugin.S.TryGetValue(entry.key, out var sprite)) continue;
+                    if (!Plugin.Sprites.TryGetValue(entry.key, out var sprite)) continue;
 
                     // A scaled CLONE of the vanilla arrow: vanilla look, zero hit-testing of its own.
                     var go = Object.Instantiate(barGo.gameObject, parent);

@@ -1,7 +1,7 @@
 /*
  * Starts the add-on: it binds every setting, loads one sprite per glyph key from PNG files beside
  * the plugin, then builds the name-to-glyph table and installs the game patches. The Types table
- * is the one list of glyph keys. The lookup helpers scan it, and the sprite dictionary S is filled
+ * is the one list of glyph keys. The lookup helpers scan it, and the sprite dictionary Sprites is filled
  * from it, so a key without a PNG has no sprite. Each frame, Update drives the automatic pinning
  * and the hover-name checks, and it runs the picker only while the large map is open. Nothing
  * after Awake's early returns runs when the add-on is off or no sprites were found, and Update
@@ -92,7 +92,7 @@ namespace TorreLio
         /// Glyph sprites by key, ignoring case, plus the extra "glow" sprite. A key is present only
         /// if its PNG was found, and an empty dictionary keeps the add-on inactive.
         /// </summary>
-        internal static readonly System.Collections.Generic.Dictionary<string, Sprite> S =
+        internal static readonly System.Collections.Generic.Dictionary<string, Sprite> Sprites =
             new System.Collections.Generic.Dictionary<string, Sprite>(System.StringComparer.OrdinalIgnoreCase);
 
         void Awake()
@@ -164,8 +164,8 @@ namespace TorreLio
             if (!Enabled.Value) { Log.LogInfo("TorreLio off (Pins.Enabled = false)."); return; }
             LoadSprites();
             // With no sprites there is nothing to draw, so the patches are never installed, and
-            // Update stays idle because it checks S.Count.
-            if (S.Count == 0) { Log.LogWarning("TorreLio: no pin_*.png found beside the DLL; mod disabled for this session."); return; }
+            // Update stays idle because it checks Sprites.Count.
+            if (Sprites.Count == 0) { Log.LogWarning("TorreLio: no pin_*.png found beside the DLL; mod disabled for this session."); return; }
             // Built before the patches go in, so name lookups are ready before any patched code
             // can call them.
             Pins.Load();
@@ -174,15 +174,15 @@ namespace TorreLio
             SafePatch.Apply(h, typeof(Patches), m => Logger.LogWarning(m));
             Compat.Exploration(h);
             // The logged count leaves out the glow sprite, which is loaded with the glyphs but is
-            // not a Types key: with all 24 glyph PNGs and glow present, S.Count is 25 and 24 is
+            // not a Types key: with all 24 glyph PNGs and glow present, Sprites.Count is 25 and 24 is
             // logged.
-            Log.LogInfo("TorreLio " + Version + " loaded (" + (S.Count - (S.ContainsKey("glow") ? 1 : 0)) + " glyphs).");
+            Log.LogInfo("TorreLio " + Version + " loaded (" + (Sprites.Count - (Sprites.ContainsKey("glow") ? 1 : 0)) + " glyphs).");
         }
 
         void Update()
         {
             // Enabled is re-read every frame, so switching it off at runtime stops these ticks.
-            if (!Enabled.Value || S.Count == 0) return;
+            if (!Enabled.Value || Sprites.Count == 0) return;
             Auto.Tick();
             Names.HoverTick();
             Minimap m = Minimap.instance;
@@ -246,7 +246,7 @@ namespace TorreLio
                     string p = Path.Combine(d, "pin_" + key + ".png");
                     if (File.Exists(p)) { file = p; break; }
                 }
-                // A missing file only warns and leaves the key out of S, so that glyph has no
+                // A missing file only warns and leaves the key out of Sprites, so that glyph has no
                 // sprite.
                 if (file == null) { Log.LogWarning("missing glyph pin_" + key + ".png"); continue; }
                 // LoadImage resizes this 2x2 texture to the PNG's own size, and Clamp stops edge
@@ -256,7 +256,7 @@ namespace TorreLio
                 t.LoadImage(File.ReadAllBytes(file));
                 // The sprite spans the whole image with a centred pivot, so a glyph sits centred
                 // on its pin position.
-                S[key] = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f), 100f);
+                Sprites[key] = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f), 100f);
             }
         }
     }

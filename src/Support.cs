@@ -97,7 +97,7 @@ namespace TorreLio
         {
             // Does nothing when the key has no loaded sprite, so a pin whose glyph PNG is missing
             // stays as it was.
-            if (pin == null || key == null || !Plugin.S.TryGetValue(key, out Sprite sprite)) return;
+            if (pin == null || key == null || !Plugin.Sprites.TryGetValue(key, out Sprite sprite)) return;
             pin.m_icon = sprite;
             // Both the pin's stored icon and its on-screen element, when one exists, take the
             // sprite, so an already shown pin changes too.

@@ -68,7 +68,7 @@ namespace TorreLio
                 {
                     loaded.Add((BaseUnityPlugin)manager.AddComponent(t));
                     // Only for show: which sprites are the plug-in's own glyphs.
-                    if (t.GetField("S", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) is Dictionary<string, Sprite> glyphs)
+                    if (t.GetField("Sprites", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) is Dictionary<string, Sprite> glyphs)
                         foreach (KeyValuePair<string, Sprite> kv in glyphs) s_glyphs[kv.Value] = kv.Key;
                 }
             return loaded;
