@@ -87,7 +87,7 @@ internal static class Patches {
         try {
             // Only pins that carry one of our glyphs have a store entry, and the store is written
             // back only when an entry was actually removed.
-            if (pin != null && Pins.Applied.TryGetValue(pin, out string l)) {
+            if (pin != null && Pins.Applied.TryGetValue(pin, out _)) {
                 Player p = Player.m_localPlayer;
                 var store = Pins.Saved(p);
                 if (store.Remove(Pins.PosKey(pin.m_pos))) Pins.Store(p, store);

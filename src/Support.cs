@@ -102,11 +102,10 @@ namespace TorreLio
             // Both the pin's stored icon and its on-screen element, when one exists, take the
             // sprite, so an already shown pin changes too.
             if (pin.m_iconElement != null) pin.m_iconElement.sprite = sprite;
-            string old;
             // ConditionalWeakTable.Add throws if the pin is already present, so any earlier key is
             // removed first. The table holds pins weakly, so entries go away once a pin is no
             // longer referenced.
-            if (Applied.TryGetValue(pin, out old)) Applied.Remove(pin);
+            if (Applied.TryGetValue(pin, out _)) Applied.Remove(pin);
             Applied.Add(pin, key);
         }
 
@@ -181,7 +180,7 @@ namespace TorreLio
             {
                 // Pins owned by someone else (m_ownerID not 0) and pins that already carry a glyph
                 // are left alone, so repeated passes do not redo work.
-                if (pin == null || pin.m_ownerID != 0 || Applied.TryGetValue(pin, out string gone)) continue;
+                if (pin == null || pin.m_ownerID != 0 || Applied.TryGetValue(pin, out _)) continue;
                 string key;
                 // A saved position wins over a name match, so a glyph picked by hand is kept even
                 // when the pin's name points to another key.
