@@ -37,11 +37,10 @@ namespace TorreLio
             // A null name is treated as the empty string.
             if (s_cache.TryGetValue(name ?? "", out var hit)) return hit;
             // GetStableHashCode: identical result on every platform, restart and machine in the squad
-            var h2 = (name ?? "").GetStableHashCode();
-            // int.MinValue stays negative after negation, so the remainder is made
-            // non-negative as well.
-            if (h2 < 0) h2 = -h2;
-            var pick = s_palette[System.Math.Abs(h2 % s_palette.Count)];
+            var hash = (name ?? "").GetStableHashCode();
+            // The remainder of a negative hash is negative, so its absolute value is the index;
+            // int.MinValue included.
+            var pick = s_palette[System.Math.Abs(hash % s_palette.Count)];
             s_cache[name ?? ""] = pick;
             return pick;
         }
