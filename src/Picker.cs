@@ -35,8 +35,8 @@ namespace TorreLio
         static Minimap s_builtFor;
         static RectTransform s_panel;
 
-        /// <summary>True while SelectIcon is being called by US — the pin FormatName
-        /// patch must not turn the player’s hand into another pin’s voice.</summary>
+        /// <summary>True while SelectIcon is being called by US — the SelectIcon
+        /// patch must not clear the pending glyph the player just picked.</summary>
         internal static bool SelfSelect;
 
         internal static void Ensure(Minimap map)
