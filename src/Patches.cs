@@ -72,11 +72,11 @@ internal static class Patches {
             // Only saved pins of the local player (ownerID 0) get a glyph restored from the store;
             // shared or temporary pins keep theirs.
             if (!save || ownerID != 0) return;
-            string label;
-            // Position match wins; the name-derived label is the fallback, and a null label leaves
+            string key;
+            // Position match wins; the name-derived key is the fallback, and a null key leaves
             // the pin untouched.
-            if (!Pins.Saved(Player.m_localPlayer).TryGetValue(Pins.PosKey(pos), out label)) label = Pins.LabelKey(name);
-            if (label != null) Pins.Apply(__result, label);
+            if (!Pins.Saved(Player.m_localPlayer).TryGetValue(Pins.PosKey(pos), out key)) key = Pins.LabelKey(name);
+            if (key != null) Pins.Apply(__result, key);
         } catch (System.Exception e) { Plugin.Log.LogWarning("TorreLio pin: " + e.Message); }
     }
 
@@ -109,8 +109,8 @@ internal static class Patches {
                 var pin = pins[i];
                 // Skip pins without an icon element or without an applied glyph, and glyph keys
                 // with no loaded sprite, so vanilla pins are left as they are.
-                if (pin == null || pin.m_iconElement == null || !Pins.Applied.TryGetValue(pin, out string storeKey)) continue;
-                if (!Plugin.Sprites.TryGetValue(storeKey, out Sprite sprite)) continue;
+                if (pin == null || pin.m_iconElement == null || !Pins.Applied.TryGetValue(pin, out string key)) continue;
+                if (!Plugin.Sprites.TryGetValue(key, out Sprite sprite)) continue;
 
                 if (pin.m_icon != sprite) pin.m_icon = sprite;
                 if (pin.m_iconElement.sprite != sprite) pin.m_iconElement.sprite = sprite;
